@@ -9,8 +9,17 @@ namespace ForexCalendar.Services
 {
     public sealed class ForexFactoryService
     {
-        private const string CalendarUrl =
+        private const string DefaultCalendarUrl =
             "https://nfs.faireconomy.media/ff_calendar_thisweek.json";
+
+        /// <summary>
+        /// FOREX_CALENDAR_URL points the feed at another address (e.g. a local stand-in); unset or
+        /// empty keeps the default one.
+        /// </summary>
+        private static string CalendarUrl =>
+            Environment.GetEnvironmentVariable("FOREX_CALENDAR_URL") is { Length: > 0 } url
+                ? url
+                : DefaultCalendarUrl;
 
         /// <summary>
         /// One client per service instance, reused for every refresh instead of one per request.
