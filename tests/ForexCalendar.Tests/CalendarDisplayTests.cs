@@ -1,6 +1,9 @@
+using System.Text.RegularExpressions;
+
 using ForexCalendar.Models;
 using ForexCalendar.UI;
 
+using Spectre.Console;
 using Spectre.Console.Testing;
 
 using Xunit;
@@ -74,6 +77,18 @@ namespace ForexCalendar.Tests
             Assert.Contains("Nessun evento per il filtro selezionato", output);
             Assert.DoesNotContain("PROSSIMO EVENTO", output);
             Assert.Contains("Eventi: 0", output);
+        }
+
+        [Fact]
+        public void ShowClearsTheConsoleAndWritesTheDashboardOnce()
+        {
+            var console = new TestConsole().Width(250).EmitAnsiSequences();
+            AnsiConsole.Console = console;
+
+            CalendarDisplay.Show(new List<ForexEvent>(), FilterMode.All, "2026-W51", "Cache/2026-W51.json");
+
+            Assert.StartsWith("\u001b[2J", console.Output);
+            Assert.Single(Regex.Matches(console.Output, "Settimana cache:"));
         }
     }
 }

@@ -89,16 +89,20 @@ namespace ForexCalendar.Tests
         }
 
         [Fact]
-        public async Task FailingFeedFallsBackToAnOlderWeek()
+        public async Task FailingFeedFallsBackToAnOlderWeekThenRetriesTheCurrentOneEachSecond()
         {
             var cache = CacheCollection.EmptyCache();
             await cache.SaveAsync("2020-W01", new List<ForexEvent>());
-            using var feed = new Feed(HttpStatusCode.InternalServerError, "");
+            using var feed = new Feed(HttpStatusCode.InternalServerError, OneEvent);
             using var run = new Run(feed.Url);
 
             run.WaitFor(() => run.Output.Contains("Uso cache precedente: 2020-W01"));
-
             Assert.Contains("Errore durante il caricamento:", run.Output);
+
+            // The shown week is not the current one, so the loop downloads it as a new week.
+            run.WaitFor(() => run.Output.Contains("Download nuova settimana fallito:"));
+            feed.Status = HttpStatusCode.OK;
+            run.WaitFor(() => File.Exists(cache.GetCachePath(cache.GetCurrentWeekId())));
         }
 
         [Fact]
@@ -113,20 +117,48 @@ namespace ForexCalendar.Tests
             Assert.Contains("Nessun cache disponibile.", run.Output);
         }
 
-        [Fact]
-        public async Task KeysFilterThenQuit()
+        [Theory]
+        [InlineData("q")]
+        [InlineData("\u0003")]
+        public async Task FromThisWeeksCacheKeysFilterThenQuit(string quit)
         {
             var cache = CacheCollection.EmptyCache();
-            await cache.SaveAsync(cache.GetCurrentWeekId(), new List<ForexEvent>());
-            using var run = new Run("http://127.0.0.1:9/", terminal: true);
+            await cache.SaveAsync(cache.GetCurrentWeekId(), new List<ForexEvent>
+            {
+                new() { Title = "Dal cache", Impact = "High", Date = DateTimeOffset.Now.AddDays(1) }
+            });
+            using var feed = new Feed(HttpStatusCode.OK, OneEvent);
+            using var run = new Run(feed.Url, terminal: true);
 
             run.WaitFor(() => run.Output.Contains("Filtro: ALL"));
+            Assert.Contains("Dal cache", run.Output);
             run.Type("h");
             run.WaitFor(() => run.Output.Contains("Filtro: HIGH"));
-            run.Type("q");
+            run.Type(quit);
             run.WaitFor(() => run.Ended);
 
             Assert.Contains("Forex Calendar terminato.", run.Output);
+            Assert.Equal(0, feed.Requests);
+        }
+
+        [Fact]
+        public async Task F5DownloadsAgainAndKeepsTheEventsWhenItFails()
+        {
+            var cache = CacheCollection.EmptyCache();
+            var week = cache.GetCurrentWeekId();
+            await cache.SaveAsync(week, new List<ForexEvent> { new() { Title = "Vecchio", Date = DateTimeOffset.Now.AddDays(1) } });
+            using var feed = new Feed(HttpStatusCode.OK, OneEvent);
+            using var run = new Run(feed.Url, terminal: true);
+
+            run.WaitFor(() => run.Output.Contains("Vecchio"));
+            run.Type("\u001b[15~");
+            run.WaitFor(() => run.Output.Contains("CPI m/m"));
+            Assert.Equal("CPI m/m", Assert.Single(await cache.LoadAsync(week)).Title);
+
+            feed.Status = HttpStatusCode.InternalServerError;
+            run.Type("\u001b[15~");
+            run.WaitFor(() => run.Output.Contains("Download fallito:"));
+            run.WaitFor(() => run.Output.Split("Download fallito:")[1].Contains("CPI m/m"));
         }
     }
 }

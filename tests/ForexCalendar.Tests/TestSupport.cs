@@ -29,7 +29,8 @@ namespace ForexCalendar.Tests
     }
 
     /// <summary>
-    /// A calendar feed on a loopback port that answers every request with one status and body.
+    /// A calendar feed on a loopback port that answers every request with its current status and
+    /// body, and counts the requests.
     /// </summary>
     public sealed class Feed : IDisposable
     {
@@ -37,8 +38,17 @@ namespace ForexCalendar.Tests
 
         public string Url { get; }
 
+        public HttpStatusCode Status { get; set; }
+
+        public string Body { get; set; }
+
+        public int Requests;
+
         public Feed(HttpStatusCode status, string body)
         {
+            Status = status;
+            Body = body;
+
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -53,9 +63,10 @@ namespace ForexCalendar.Tests
                 while (_listener.IsListening)
                 {
                     var context = await _listener.GetContextAsync();
-                    var bytes = Encoding.UTF8.GetBytes(body);
+                    var bytes = Encoding.UTF8.GetBytes(Body);
 
-                    context.Response.StatusCode = (int)status;
+                    Interlocked.Increment(ref Requests);
+                    context.Response.StatusCode = (int)Status;
                     context.Response.ContentType = "application/json";
                     await context.Response.OutputStream.WriteAsync(bytes);
                     context.Response.Close();
