@@ -65,7 +65,14 @@ namespace ForexCalendar.Tests
                 }
             }
 
-            public bool Ended => _process.HasExited;
+            /// <summary>
+            /// Waits for the process to end by itself, then for the rest of its output.
+            /// </summary>
+            public void WaitForEnd()
+            {
+                WaitFor(() => _process.HasExited);
+                _process.WaitForExit();
+            }
 
             public void Dispose()
             {
@@ -112,7 +119,7 @@ namespace ForexCalendar.Tests
             using var feed = new Feed(HttpStatusCode.InternalServerError, "");
             using var run = new Run(feed.Url);
 
-            run.WaitFor(() => run.Ended);
+            run.WaitForEnd();
 
             Assert.Contains("Nessun cache disponibile.", run.Output);
         }
@@ -135,7 +142,7 @@ namespace ForexCalendar.Tests
             run.Type("h");
             run.WaitFor(() => run.Output.Contains("Filtro: HIGH"));
             run.Type(quit);
-            run.WaitFor(() => run.Ended);
+            run.WaitForEnd();
 
             Assert.Contains("Forex Calendar terminato.", run.Output);
             Assert.Equal(0, feed.Requests);
