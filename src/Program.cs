@@ -1,10 +1,6 @@
 using Spectre.Console;
 
 using System.Collections.Generic;
-using System.Globalization;
-using System.Net.Http.Headers;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 using ForexCalendar.Models;
 using ForexCalendar.Services;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using System.Text.Json.Serialization;
-
 namespace ForexCalendar.Models
 {
     /// <summary>

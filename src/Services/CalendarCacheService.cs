@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Text.Json.Serialization;
 
 using ForexCalendar.Models;
 
